@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Konigsturm.Launcher;
+
+public partial class App : Application
+{
+}

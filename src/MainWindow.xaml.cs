@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
@@ -358,6 +359,53 @@ public partial class MainWindow : Window
     }
 
     // --- Play button ------------------------------------------------------
+
+    private async void OnPlayClicked(object? sender, RoutedEventArgs e)
+    {
+        if (gameState is GameState.NeedsInstall or GameState.NeedsUpdate)
+        {
+            await RunUpdateAsync();
+            return;
+        }
+        if (gameState != GameState.Ready || refreshToken is null) return;
+
+        PlayButton.IsEnabled = false;
+        ErrorText.Text = "";
+        try
+        {
+            // The ticket is single-use, so a fresh one is fetched for every start.
+            string ticket = await account.GetLaunchTicketAsync(refreshToken, shutdown.Token);
+            (string uri, string database) = Maincloud
+                ? (config.MaincloudUri, config.MaincloudDatabase)
+                : (config.LocalUri, config.LocalDatabase);
+
+            var start = new ProcessStartInfo(Path.Combine(config.InstallDirectory, manifest!.GameExe))
+            {
+                UseShellExecute = false,
+                WorkingDirectory = config.InstallDirectory,
+            };
+            foreach (string arg in new[] { "--login-ticket", ticket, "--spacetime-uri", uri, "--database", database })
+                start.ArgumentList.Add(arg);
+            Process.Start(start);
+
+            // The game runs on its own; the launcher is no longer needed.
+            Close();
+        }
+        catch (AccountException ex)
+        {
+            ShowError(ex.Message);
+            PlayButton.IsEnabled = true;
+        }
+        catch (Win32Exception ex)
+        {
+            ShowError("Could not start the game: " + ex.Message);
+            PlayButton.IsEnabled = true;
+        }
+        catch (OperationCanceledException)
+        {
+            // app is closing
+        }
+    }
 
     private async Task RunUpdateAsync()
     {

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -20,7 +19,7 @@ public sealed class UpdaterTests : IDisposable
         server = new LoopbackServer(context =>
         {
             string path = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath).TrimStart('/');
-            lock (requested) requested.Add(path);
+            requested.Add(path); // LoopbackServer handles one request at a time
             return served.TryGetValue(path, out byte[]? body)
                 ? LoopbackServer.WriteAsync(context, 200, body)
                 : LoopbackServer.WriteAsync(context, 404, []);

@@ -26,6 +26,7 @@ var accounts = new ConcurrentDictionary<string, Account>(StringComparer.OrdinalI
 var sessions = new ConcurrentDictionary<string, Account>();
 var verifications = new ConcurrentDictionary<string, Account>();
 
+const string SessionExpired = "Your session has expired. Please sign in again.";
 string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
 IResult Refuse(int status, string error) => Results.Json(new { error }, statusCode: status);
 Account? SessionOf(TokenRequest request) =>
@@ -73,11 +74,11 @@ app.MapPost("/api/login", (Credentials request) =>
 app.MapPost("/api/refresh", (TokenRequest request) =>
     request.RefreshToken is { } token && sessions.TryRemove(token, out var account)
         ? NewSession(account)
-        : Refuse(401, "Your session has expired. Please sign in again."));
+        : Refuse(401, SessionExpired));
 
 app.MapPost("/api/resend-verification", (TokenRequest request) =>
 {
-    if (SessionOf(request) is not { } account) return Refuse(401, "Your session has expired. Please sign in again.");
+    if (SessionOf(request) is not { } account) return Refuse(401, SessionExpired);
     SendVerificationMail(account);
     return Results.Json(new { });
 });
@@ -93,11 +94,11 @@ app.MapPost("/api/logout", (TokenRequest request) =>
 app.MapPost("/api/last-location", (TokenRequest request) =>
     SessionOf(request) is { } account
         ? Results.Json(new { floor = account.Floor, zone = account.Zone })
-        : Refuse(401, "Your session has expired. Please sign in again."));
+        : Refuse(401, SessionExpired));
 
 app.MapPost("/api/launch-ticket", (TokenRequest request) =>
 {
-    if (SessionOf(request) is not { } account) return Refuse(401, "Your session has expired. Please sign in again.");
+    if (SessionOf(request) is not { } account) return Refuse(401, SessionExpired);
     if (requireVerifiedEmail && !account.Verified)
         return Refuse(403, "Please verify your email address before playing.");
     // The game server would redeem it once; the stand-in only hands out a fresh one each time.

@@ -12,8 +12,6 @@ int port = settings.GetValue("Port", 5080);
 string root = $"http://127.0.0.1:{port}";
 // Loopback only: the stand-in is for trying the launcher on this machine, never a public server.
 builder.WebHost.UseUrls(root);
-builder.Services.ConfigureHttpJsonOptions(o =>
-    o.SerializerOptions.DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull);
 var app = builder.Build();
 
 string updateFolder = Path.GetFullPath(settings.GetValue("UpdateFolder", "updates")!);
@@ -89,12 +87,10 @@ app.MapPost("/api/logout", (TokenRequest request) =>
     return Results.Json(new { });
 });
 
-// Only the game saves a location, so on the stand-in every account is new and both fields are
-// left out.
+// Only the game saves a location, and the stand-in has none: every account is new, so both fields
+// are left out.
 app.MapPost("/api/last-location", (TokenRequest request) =>
-    SessionOf(request) is { } account
-        ? Results.Json(new { floor = account.Floor, zone = account.Zone })
-        : Refuse(401, SessionExpired));
+    SessionOf(request) is not null ? Results.Json(new { }) : Refuse(401, SessionExpired));
 
 app.MapPost("/api/launch-ticket", (TokenRequest request) =>
 {
@@ -131,8 +127,6 @@ sealed class Account(string username, string password, string email)
     public string Password { get; } = password;
     public string Email { get; } = email;
     public bool Verified { get; set; }
-    public int? Floor { get; }
-    public string? Zone { get; }
 }
 
 record Credentials(string? Username, string? Password, string? Email);

@@ -96,7 +96,7 @@ public sealed class AccountClient
             // An empty body parses as "{}" so callers always get an object; Clone keeps the
             // element valid after the parsed document is released.
             try { doc = JsonDocument.Parse(raw.Length == 0 ? "{}" : raw).RootElement.Clone(); }
-            catch (JsonException) { /* non-JSON body (e.g. a proxy error page) — handled by status check */ }
+            catch (JsonException) { /* non-JSON body (e.g. a proxy error page) — handled below */ }
 
             if (!response.IsSuccessStatusCode)
             {
@@ -107,6 +107,10 @@ public sealed class AccountClient
                     : $"Server error ({(int)response.StatusCode}).";
                 throw new AccountException(reason);
             }
+            // A success status with a non-JSON body (e.g. a network sign-in page) never came from
+            // the account server, so it is neither a result nor something to read fields from.
+            if (doc.ValueKind == JsonValueKind.Undefined)
+                throw new AccountException("The account server's answer couldn't be read.");
             return doc;
         }
         catch (HttpRequestException)

@@ -199,8 +199,8 @@ public partial class MainWindow : Window
 
     private async void OnSignOutClicked(object? sender, RoutedEventArgs e)
     {
-        // LogoutAsync is awaited outside a try, so its failure skips clearing the token and the
-        // stored copy.
+        // LogoutAsync swallows an unreachable server and a refused logout, so the token and the
+        // stored copy are always cleared.
         if (refreshToken is not null)
             await account.LogoutAsync(refreshToken);
 

@@ -464,10 +464,10 @@ public partial class MainWindow : Window
         if (refreshToken is null) return;
         try
         {
-            (int floor, string floorName) = await account.GetLastLocationAsync(refreshToken, shutdown.Token);
+            (int floor, string zone) = await account.GetLastLocationAsync(refreshToken, shutdown.Token);
             // Zero or a negative floor means the character has no recorded position yet.
             LocationText.Text = floor <= 0 ? "A new adventure awaits"
-                : string.IsNullOrEmpty(floorName) ? $"Floor {floor}" : $"Floor {floor}  -  {floorName}";
+                : string.IsNullOrEmpty(zone) ? $"Floor {floor}" : $"Floor {floor}  -  {zone}";
         }
         catch (Exception) { }
     }

@@ -52,8 +52,8 @@ public partial class MainWindow : Window
 
     private async Task StartAsync()
     {
-        VersionText.Text = (Updater.InstalledVersion(config.InstallDirectory) is { } iv
-            ? $"Game version {iv}" : "Game not installed yet")
+        VersionText.Text = (Updater.InstalledVersion(config.InstallDirectory) is { } installed
+            ? $"Game version {installed}" : "Game not installed yet")
             + $"   -   launcher {SelfUpdater.CurrentVersion}";
 
         // Without the server config there is no update URL to check against, so the flow stops
